@@ -265,6 +265,9 @@ namespace SolidWorks.Interop.sldworks
                 }
         }
 
+        /// <summary>A new document, never saved: it has no path yet.</summary>
+        public ModelDoc(SldWorks app, int type, string text) { this.app = app; this.type = type; this.text = text; path = ""; }
+
         public new int GetType() { return type; }
         public string GetPathName() { return path; }
         public string GetTitle() { return Path.GetFileName(path); }
