@@ -146,6 +146,19 @@ namespace QualaNo.Desktop.Tests
             return app;
         }
 
+        /// <summary>SolidWorks' stand-in with the add-in connected to it, as at start.</summary>
+        public static SldWorks Loaded(string doc, bool modified = false)
+        {
+            SldWorks app = App(doc, modified);
+            new Addin().ConnectToSW(app, 1);
+            return app;
+        }
+
+        public static void Press(SldWorks app, string command)
+        {
+            app.Run(app.Commands.Groups[0].Items.Single(c => c.Name == command));
+        }
+
         // ---- the browser ----
 
         public static string Get(string url)
