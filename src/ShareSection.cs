@@ -35,14 +35,14 @@ namespace QualaNo.Desktop
             Add(mode, 0, 22, 260, 30);
             mode.Items.AddRange(ModeNames);
             mode.SelectedIndex = 0;
-            peopleLbl = Add(new Label { Text = "Email addresses, one a line: ann@example.com or Ann Lee <ann@example.com>", ForeColor = Pal.Muted }, 0, 58, SW, 20);
+            peopleLbl = Add(new Label { Text = "One email a line, like Ann <ann@example.com>", ForeColor = Pal.Muted }, 0, 58, SW, 20);
             people.Box.Multiline = true;
             people.Box.ScrollBars = ScrollBars.Vertical;
             Add(people, 0, 80, SW, 64);
             groupLbl = Add(new Label { Text = "Group", ForeColor = Pal.Muted }, 0, 58, SW, 20);
             Add(group, 0, 80, 300, 30);
             Controls.AddRange(new Control[] { download, measure, attach, comment });
-            daysLbl = Add(new Label { Text = "The link lasts (days; empty = never)", ForeColor = Pal.Muted }, 0, 0, Col - 12, 20);
+            daysLbl = Add(new Label { Text = "Lasts (days; empty = never)", ForeColor = Pal.Muted }, 0, 0, Col - 12, 20);
             passLbl = Add(new Label { Text = "Password (optional)", ForeColor = Pal.Muted }, Col, 0, SW - Col, 20);
             Add(days, 0, 0, Col - 12, 32);
             pass.Box.UseSystemPasswordChar = true;
