@@ -73,10 +73,10 @@ namespace QualaNo.Desktop
         const int W = 480;
 
         public DoneForm(string savedLine, string flavor, string openUrl, string shareUrl, string shareLine)
-            : base("Sent", W, shareUrl == null ? 130 : 240, true)
+            : base("Sent", W, shareUrl == null ? 144 : 254, true)
         {
-            Put(Lbl(savedLine + "\r\nSent as " + flavor + ".", false), 18, 12, W - 36, 56);
-            int y = 76;
+            Put(Lbl(savedLine + "\r\nSent as " + flavor + ".", false), 18, 12, W - 36, 70);
+            int y = 90;
             if (shareUrl != null)
             {
                 SfvTextBox link = Put(new SfvTextBox(), 18, y, W - 146, 32);

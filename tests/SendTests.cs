@@ -62,14 +62,22 @@ namespace QualaNo.Desktop.Tests
             Assert.Equal(203, app.GetUserPreferenceIntegerValue(1));
         }
 
+        /// <summary>The sample part, sent once as a new model from a connected computer.</summary>
+        static SldWorks SentOnce(out Site site, out string doc)
+        {
+            site = Env.Fresh();
+            Env.Connect();
+            SldWorks app = Env.Loaded(doc = Env.Doc("Bracket.SLDPRT"));
+            Press(app, SendIt, Close);
+            return app;
+        }
+
         [Fact]
         public void SendsANewVersionOfAModelSentBefore()
         {
-            Site site = Env.Fresh();
-            Env.Connect();
-            string doc = Env.Doc("Bracket.SLDPRT");
-            SldWorks app = Env.Loaded(doc);
-            Press(app, SendIt, Close);
+            Site site;
+            string doc;
+            SldWorks app = SentOnce(out site, out doc);
             Person p = Press(app,
                 Person.On<ResendForm>("\"Bracket\" (version 1) in your top-level models", f => Person.Click(f, "Upload as a new version")),
                 Version("1"),
@@ -85,11 +93,9 @@ namespace QualaNo.Desktop.Tests
         [Fact]
         public void ResendChoices()
         {
-            Site site = Env.Fresh();
-            Env.Connect();
-            string doc = Env.Doc("Bracket.SLDPRT");
-            SldWorks app = Env.Loaded(doc);
-            Press(app, SendIt, Close);
+            Site site;
+            string doc;
+            SldWorks app = SentOnce(out site, out doc);
 
             // A label the model already has: the site's 409.
             Press(app, Person.On<ResendForm>("", f => Person.Click(f, "Upload as a new version")), Version("2"), Close);
