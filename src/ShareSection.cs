@@ -58,7 +58,7 @@ namespace QualaNo.Desktop
 
         int Top2() { return Mode == ShareMode.People ? 152 : Mode == ShareMode.Group ? 118 : 58; }
 
-        static CheckBox Check(string text) { return new CheckBox { Text = text, Checked = true, ForeColor = Pal.Text }; }
+        static CheckBox Check(string text) { return new CheckBox { Text = text, Checked = true, ForeColor = Pal.Text, Size = new System.Drawing.Size(Ui.S(Col - 12), Ui.S(24)) }; }
 
         T Add<T>(T c, int x, int y, int w, int h) where T : Control
         {
@@ -78,7 +78,6 @@ namespace QualaNo.Desktop
                 c.Visible = m != ShareMode.None;
             if (m == ShareMode.Group && !groupsLoaded) LoadGroups();
             int top = Top2();
-            foreach (CheckBox c in new[] { download, measure, attach, comment }) c.Size = new System.Drawing.Size(Ui.S(Col - 12), Ui.S(24));
             Place(download, 0, top); Place(measure, Col, top);
             Place(attach, 0, top + 26); Place(comment, Col, top + 26);
             Place(daysLbl, 0, top + 56); Place(passLbl, Col, top + 56);
