@@ -71,29 +71,35 @@ namespace QualaNo.Desktop
                         if (!listener.Pending()) { Thread.Sleep(150); continue; }
                         using (TcpClient c = listener.AcceptTcpClient())
                         {
-                            // The timeout stops a client that connects but sends nothing from
-                            // stalling the loop for good.
-                            c.ReceiveTimeout = 5000;
-                            NetworkStream ns = c.GetStream();
-                            StreamReader sr = new StreamReader(ns, Encoding.ASCII);
-                            string first = sr.ReadLine() ?? "";
-                            string[] parts = first.Split(' ');
-                            // In an HTTP request line the second space-separated token is the path
-                            // with its query string. A malformed line gives "" and is rejected.
-                            string path = parts.Length > 1 ? parts[1] : "";
-                            Dictionary<string, string> q = Query(path);
-                            // A wrong path or a missing or foreign state gets a 400 and the loop
-                            // keeps listening, so a stray request does not end the sign-in.
-                            if (!path.StartsWith("/callback") || !q.ContainsKey("state") || q["state"] != state)
+                            try
                             {
-                                Reply(ns, Page("This link isn't for this computer", "You can close this tab."), 400);
-                                continue;
+                                // The timeout stops a client that connects but sends nothing from
+                                // stalling the loop for good.
+                                c.ReceiveTimeout = 5000;
+                                NetworkStream ns = c.GetStream();
+                                StreamReader sr = new StreamReader(ns, Encoding.ASCII);
+                                string first = sr.ReadLine() ?? "";
+                                string[] parts = first.Split(' ');
+                                // In an HTTP request line the second space-separated token is the path
+                                // with its query string. A malformed line gives "" and is rejected.
+                                string path = parts.Length > 1 ? parts[1] : "";
+                                Dictionary<string, string> q = Query(path);
+                                // A wrong path or a missing or foreign state gets a 400 and the loop
+                                // keeps listening, so a stray request does not end the sign-in.
+                                if (!path.StartsWith("/callback") || !q.ContainsKey("state") || q["state"] != state)
+                                {
+                                    Reply(ns, Page("This link isn't for this computer", "You can close this tab."), 400);
+                                    continue;
+                                }
+                                // "canceled" is a marker string: it is checked after the dialog so
+                                // that a user's own Cancel shows no extra warning.
+                                if (q.ContainsKey("error")) { error = "canceled"; Reply(ns, Page("Not connected", "You clicked Cancel, so nothing was connected. You can close this tab."), 200); }
+                                else if (q.ContainsKey("code")) { code = q["code"]; Reply(ns, Page("Connected", "You can close this tab and go back to your CAD program."), 200); }
+                                else { error = "bad"; Reply(ns, Page("Something went wrong", "Go back to your CAD program and try Connect account again."), 200); }
                             }
-                            // "canceled" is a marker string: it is checked after the dialog so
-                            // that a user's own Cancel shows no extra warning.
-                            if (q.ContainsKey("error")) { error = "canceled"; Reply(ns, Page("Not connected", "You clicked Cancel, so nothing was connected. You can close this tab."), 200); }
-                            else if (q.ContainsKey("code")) { code = q["code"]; Reply(ns, Page("Connected", "You can close this tab and go back to your CAD program."), 200); }
-                            else { error = "bad"; Reply(ns, Page("Something went wrong", "Go back to your CAD program and try Connect account again."), 200); }
+                            // A client that sends nothing in time or drops mid-request is skipped, so the
+                            // loop keeps listening for the real callback.
+                            catch (IOException) { }
                         }
                     }
                 }

@@ -69,10 +69,15 @@ namespace QualaNo.Desktop.Tests
             Assert.Contains("Not connected", b.Result);
             Assert.Null(KeyStore.Load(out who));
 
-            // A wrong path or state gets the 400 page and the listener keeps waiting.
-            b = Connect(app, u => Env.Fetch(Listener(u, "/callback?state=forged&code=x")) + Env.Fetch(Listener(u, "/favicon.ico"))
-                                   + Env.Fetch(Env.SignIn(u, "allow")),
-                Person.Answer("Connected to ELVEZA.com", "OK"));
+            // A client that sends nothing is dropped after its timeout; a wrong path or state gets
+            // the 400 page; the listener keeps waiting through both.
+            b = Connect(app, u =>
+            {
+                Uri l = new Uri(Listener(u, "/"));
+                using (new TcpClient(l.Host, l.Port))
+                    return Env.Fetch(Listener(u, "/callback?state=forged&code=x")) + Env.Fetch(Listener(u, "/favicon.ico"))
+                         + Env.Fetch(Env.SignIn(u, "allow"));
+            }, Person.Answer("Connected to ELVEZA.com", "OK"));
             Assert.Matches("^400 .*isn't for this computer.*400 .*isn't for this computer.*200 .*Connected", b.Result);
             Assert.NotNull(KeyStore.Load(out who));
             KeyStore.Clear();
