@@ -16,7 +16,7 @@ namespace QualaNo.Desktop
     // The whole sign-in-and-send flow.
     internal static class Flow
     {
-        const string T = "ELVEZA.com";
+        const string SiteName = "ELVEZA.com";
 
         const string NoBodyText =
             "There's no 3D body in this model yet. Extrude or add a solid, then send it.";
@@ -52,7 +52,7 @@ namespace QualaNo.Desktop
             // closes and the join.
             string code = null, error = null;
             WaitForm wait = new WaitForm("Connect account",
-                "Your browser is opening " + T + ".\r\n\r\n"
+                "Your browser is opening " + SiteName + ".\r\n\r\n"
                 + "Sign in if it asks, then click Allow. This window closes by itself when you're done.");
 
             Thread t = new Thread(delegate()
@@ -151,11 +151,11 @@ namespace QualaNo.Desktop
             string key = Http.Str(res, "key");
             // Anything that Http.IsKey rejects is treated as a failed exchange, and nothing is
             // stored.
-            if (!Http.IsKey(key)) throw new Exception(T + " didn't send back a connection key.");
+            if (!Http.IsKey(key)) throw new Exception(SiteName + " didn't send back a connection key.");
 
             string who = Http.Str(res, "display_name") + " (" + Http.Str(res, "handle") + ")";
             KeyStore.Save(key, who);
-            SfvMessage.Show(owner, "Connected to " + T + " as " + who + ".\r\n\r\nClick Send to " + T + " to upload the open model.", MsgKind.Info);
+            SfvMessage.Show(owner, "Connected to " + SiteName + " as " + who + ".\r\n\r\nClick Send to " + SiteName + " to upload the open model.", MsgKind.Info);
             return true;
         }
 
@@ -211,10 +211,9 @@ namespace QualaNo.Desktop
             IModelDoc2 doc = sw.ActiveDoc as IModelDoc2;
             if (doc == null) { SfvMessage.Show(owner, "Open a part or assembly first."); return; }
 
-            // Type 1 is handled as a part and type 2 as an assembly. Everything else, drawings
-            // included, is refused.
+            // Only parts and assemblies go on. Everything else, drawings included, is refused.
             int type = doc.GetType();
-            if (type != 1 && type != 2)
+            if (type != (int)swDocumentTypes_e.swDocPART && type != (int)swDocumentTypes_e.swDocASSEMBLY)
             { SfvMessage.Show(owner, "Only parts and assemblies can be sent. Open the part or assembly this drawing shows."); return; }
 
             if (!Has3D(doc, type)) { SfvMessage.Show(owner, NoBodyText, MsgKind.Warning); return; }
@@ -246,7 +245,7 @@ namespace QualaNo.Desktop
             // If the server sends no "confirmed" field, the upload is allowed. A field that is
             // present but not a true boolean blocks it.
             if (me.ContainsKey("confirmed") && !((me["confirmed"] is bool) && (bool)me["confirmed"]))
-            { SfvMessage.Show(owner, "Your " + T + " email address isn't confirmed yet, so uploads are refused. Confirm it from your account page, then try again.", MsgKind.Warning); return; }
+            { SfvMessage.Show(owner, "Your " + SiteName + " email address isn't confirmed yet, so uploads are refused. Confirm it from your account page, then try again.", MsgKind.Warning); return; }
 
             string handle = Http.Str(me, "handle");
             string path = doc.GetPathName();
@@ -318,7 +317,7 @@ namespace QualaNo.Desktop
 
                 Dictionary<string, object> result = null;
                 Exception failure = null;
-                ProgressForm prog = new ProgressForm((target == null ? "Sending \"" : "Sending a new version of \"") + name + "\" to " + T, size);
+                ProgressForm prog = new ProgressForm((target == null ? "Sending \"" : "Sending a new version of \"") + name + "\" to " + SiteName, size);
                 Thread t = new Thread(delegate()
                 {
                     // The upload runs off the UI thread while the modal progress dialog pumps
@@ -346,27 +345,27 @@ namespace QualaNo.Desktop
                 long id = Http.Num(result, "id");
                 // A missing id reads as zero or less, so a reply without one is treated as a
                 // failed save.
-                if (id <= 0) throw new Exception(T + " didn't confirm the save.");
+                if (id <= 0) throw new Exception(SiteName + " didn't confirm the save.");
 
                 string openUrl = SfvSite.Base() + "/?open=" + id;
                 string savedLine;
                 if (target == null)
                 {
                     SentMap.Set(handle, path, id);
-                    savedLine = "\"" + name + "\" is saved to your " + T + " account in " + form.ChosenFolderName + ".";
+                    savedLine = "\"" + name + "\" is saved to your " + SiteName + " account in " + form.ChosenFolderName + ".";
                     Log.Write("sent '" + name + "' as model " + id + " to folder " + folderId + " (" + flavor + ", " + size + " bytes)");
                 }
                 else
                 {
-                    string might = Http.Str(result, "version");
+                    string version = Http.Str(result, "version");
                     // The label the server returns is preferred. The label the user chose is used
                     // only when the server sends none.
-                    if (might.Length == 0) might = form.ChosenVersion;
+                    if (version.Length == 0) version = form.ChosenVersion;
                     // The path is mapped to the returned id, so the next send from this file
                     // offers another version.
                     SentMap.Set(handle, path, id);
-                    savedLine = "\"" + name + "\" in " + form.ChosenFolderName + " is now version " + might + ". Version " + target.Version + " is kept in its history.";
-                    Log.Write("sent '" + name + "' as version " + might + " of model " + id + " (" + flavor + ", " + size + " bytes)");
+                    savedLine = "\"" + name + "\" in " + form.ChosenFolderName + " is now version " + version + ". Version " + target.Version + " is kept in its history.";
+                    Log.Write("sent '" + name + "' as version " + version + " of model " + id + " (" + flavor + ", " + size + " bytes)");
                 }
 
                 string shareUrl = null, shareLine = null;
@@ -421,7 +420,7 @@ namespace QualaNo.Desktop
         {
             try
             {
-                if (type == 1) return PartHas3D((IPartDoc)doc);
+                if (type == (int)swDocumentTypes_e.swDocPART) return PartHas3D((IPartDoc)doc);
 
                 // For an assembly, any single visible, unsuppressed component with bodies is
                 // enough to pass.
@@ -496,7 +495,7 @@ namespace QualaNo.Desktop
         {
             if (String.IsNullOrEmpty(doc.GetPathName()))
             {
-                SfvMessage.Show(owner, "Save this model first (File, Save), then click Send to " + T + " again.\r\n\r\nYou can give it a different public name in the next step.");
+                SfvMessage.Show(owner, "Save this model first (File, Save), then click Send to " + SiteName + " again.\r\n\r\nYou can give it a different public name in the next step.");
                 return false;
             }
             // A model with no unsaved changes is sent as it is on disk.
@@ -615,8 +614,8 @@ namespace QualaNo.Desktop
             string msg = "This model's ElveZa is " + Mb(size) + ". Your plan accepts files up to " + Mb(maxUp) + ", so it was not sent.";
             // Only the "free" plan gets the upgrade hint. Any other plan is told this is already
             // the largest upload.
-            if (plan == "free") return msg + " A Pro plan accepts larger files: see Billing on your " + T + " account.";
-            return msg + " That is the largest upload " + T + " takes. Try a lighter version of the part (fewer small details, or one body at a time).";
+            if (plan == "free") return msg + " A Pro plan accepts larger files: see Billing on your " + SiteName + " account.";
+            return msg + " That is the largest upload " + SiteName + " takes. Try a lighter version of the part (fewer small details, or one body at a time).";
         }
     }
 }
