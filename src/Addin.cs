@@ -126,9 +126,9 @@ namespace QualaNo.Desktop
         {
             // Removes the group so its buttons do not stay pointing at an unloaded add-in.
             try { cmdMgr.RemoveCommandGroup2(GroupId, true); } catch { }
-            try { System.Runtime.InteropServices.Marshal.ReleaseComObject(cmdMgr); } catch { }
+            try { Marshal.ReleaseComObject(cmdMgr); } catch { }
             cmdMgr = null;
-            try { System.Runtime.InteropServices.Marshal.ReleaseComObject(sw); } catch { }
+            try { Marshal.ReleaseComObject(sw); } catch { }
             sw = null;
             // Collecting after the releases lets the remaining COM references drop before
             // SolidWorks unloads the add-in.
@@ -144,20 +144,20 @@ namespace QualaNo.Desktop
             var icons = Icons.Build(3);
             var mainIcons = Icons.Build(1);
 
-            int userId = 0;
-            bool previouslyVisible = false;
+            int errors = 0;
+            bool idsChanged = false;
 
             if (cmdMgr.GetGroupDataFromRegistry(GroupId, out object data))
             {
                 int[] saved = (int[])data;
                 // When the saved IDs differ from the current ones, the group counts as changed,
                 // and the stored layout and existing tabs are rebuilt.
-                previouslyVisible = !CompareIds(saved, new[] { CmdSend, CmdConnect, CmdDisconnect });
+                idsChanged = !CompareIds(saved, new[] { CmdSend, CmdConnect, CmdDisconnect });
             }
 
             // The -1 position lets SolidWorks place the menu itself.
             ICommandGroup g = cmdMgr.CreateCommandGroup2(
-                GroupId, Title, Description, "", -1, previouslyVisible, ref userId);
+                GroupId, Title, Description, "", -1, idsChanged, ref errors);
             g.IconList = icons;
             g.MainIconList = mainIcons;
 
@@ -205,7 +205,7 @@ namespace QualaNo.Desktop
                 CommandTab tab = cmdMgr.GetCommandTab(doc, Title);
                 // An existing tab is kept unless the command IDs changed, in which case its
                 // buttons would be stale.
-                if (tab != null && previouslyVisible)
+                if (tab != null && idsChanged)
                 {
                     cmdMgr.RemoveCommandTab(tab);
                     tab = null;
