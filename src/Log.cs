@@ -27,12 +27,12 @@ namespace QualaNo.Desktop
         /// <summary>%LOCALAPPDATA%\QualaNo, created if missing.</summary>
         public static string Data()
         {
-            string d = System.IO.Path.Combine(
-                System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
+            string d = Path.Combine(
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "QualaNo");
             // Creates the folder if missing and does nothing when it already exists, so every call
             // is safe before a file write.
-            System.IO.Directory.CreateDirectory(d);
+            Directory.CreateDirectory(d);
             return d;
         }
     }
