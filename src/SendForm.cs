@@ -95,7 +95,7 @@ namespace QualaNo.Desktop
             long used = Http.Num(me, "used_bytes");
             Put(Lbl("Account: " + account +
                     (quota > 0
-                        ? "   (" + (((quota - used) / 1048576.0).ToString("0")) + " MB free)"
+                        ? "   (" + ((quota - used) / 1048576.0).ToString("0") + " MB free)"
                         : ""), true), 18, 14, W - 36, 20);
 
             if (target == null)
@@ -163,8 +163,8 @@ namespace QualaNo.Desktop
             // padding and a 100 minimum.
             int bw = Math.Max(100, (int)(TextRenderer.MeasureText(send.Text, Ui.BodyBold).Width / Ui.Scale) + 32);
             int by = bodyH - 18 - 32;
-            // The extra 46 offsets the body coordinates, presumably for the form's own title area.
-            // The Send button sits 10 left of Cancel.
+            // The extra 46 offsets the body coordinates for the form's title band, as SfvForm.Put
+            // does. The Send button sits 10 left of Cancel.
             send.SetBounds(Ui.S(W - 128 - bw), Ui.S(46 + by), Ui.S(bw), Ui.S(32));
             cancel.SetBounds(Ui.S(W - 118), Ui.S(46 + by), Ui.S(100), Ui.S(32));
             int oldH = this.Height;
@@ -177,13 +177,13 @@ namespace QualaNo.Desktop
                 Rectangle wa = Screen.FromControl(this).WorkingArea;
                 // Clamps the top edge so the grown window fits the working area. When it is taller
                 // than the screen, the top edge wins.
-                int y0 = Math.Max(wa.Top, Math.Min(Top0(), wa.Bottom - this.Height));
+                int y0 = Math.Max(wa.Top, Math.Min(CurrentTop(), wa.Bottom - this.Height));
                 Location = new Point(Location.X, y0);
             }
             Invalidate();
         }
 
-        int Top0() { return Location.Y; }
+        int CurrentTop() { return Location.Y; }
 
         protected override void OnPaint(PaintEventArgs e)
         {
