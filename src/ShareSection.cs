@@ -11,7 +11,7 @@ namespace QualaNo.Desktop
     // Shown by SendForm when the account can share. Its height follows the mode.
     internal class ShareSection : Panel
     {
-        const int SW = 484, Col = 242;
+        const int W = 484, Col = 242;
         static readonly string[] ModeNames = { "Don't share", "Anyone with the link", "People, by email", "A group" };
         readonly string key;
         readonly SfvCombo mode = new SfvCombo();
@@ -31,32 +31,32 @@ namespace QualaNo.Desktop
         {
             this.key = key;
             BackColor = Pal.Back;
-            Add(new Label { Text = "Share", ForeColor = Pal.Text, Font = Ui.BodyBold }, 0, 0, SW, 20);
+            Add(new Label { Text = "Share", ForeColor = Pal.Text, Font = Ui.BodyBold }, 0, 0, W, 20);
             Add(mode, 0, 22, 260, 30);
             mode.Items.AddRange(ModeNames);
             mode.SelectedIndex = 0;
-            peopleLbl = Add(new Label { Text = "One email a line, like Ann <ann@example.com>", ForeColor = Pal.Muted }, 0, 58, SW, 20);
+            peopleLbl = Add(new Label { Text = "One email a line, like Ann <ann@example.com>", ForeColor = Pal.Muted }, 0, 58, W, 20);
             people.Box.Multiline = true;
             people.Box.ScrollBars = ScrollBars.Vertical;
-            Add(people, 0, 80, SW, 64);
-            groupLbl = Add(new Label { Text = "Group", ForeColor = Pal.Muted }, 0, 58, SW, 20);
+            Add(people, 0, 80, W, 64);
+            groupLbl = Add(new Label { Text = "Group", ForeColor = Pal.Muted }, 0, 58, W, 20);
             Add(group, 0, 80, 300, 30);
             Controls.AddRange(new Control[] { download, measure, attach, comment });
             daysLbl = Add(new Label { Text = "Lasts (days; empty = never)", ForeColor = Pal.Muted }, 0, 0, Col - 12, 20);
-            passLbl = Add(new Label { Text = "Password (optional)", ForeColor = Pal.Muted }, Col, 0, SW - Col, 20);
+            passLbl = Add(new Label { Text = "Password (optional)", ForeColor = Pal.Muted }, Col, 0, W - Col, 20);
             Add(days, 0, 0, Col - 12, 32);
             pass.Box.UseSystemPasswordChar = true;
-            Add(pass, Col, 0, SW - Col, 32);
-            mode.SelectedIndexChanged += delegate { Layout2(); if (ModeChanged != null) ModeChanged(this, EventArgs.Empty); };
-            Layout2();
+            Add(pass, Col, 0, W - Col, 32);
+            mode.SelectedIndexChanged += delegate { ShowFieldsForMode(); if (ModeChanged != null) ModeChanged(this, EventArgs.Empty); };
+            ShowFieldsForMode();
         }
 
         public ShareMode Mode { get { return (ShareMode)mode.SelectedIndex; } }
 
         /// <summary>Design units: 58 with sharing off, more for each mode's fields.</summary>
-        public int BodyHeight { get { return Mode == ShareMode.None ? 58 : Top2() + 116; } }
+        public int BodyHeight { get { return Mode == ShareMode.None ? 58 : OptionsTop() + 116; } }
 
-        int Top2() { return Mode == ShareMode.People ? 152 : Mode == ShareMode.Group ? 118 : 58; }
+        int OptionsTop() { return Mode == ShareMode.People ? 152 : Mode == ShareMode.Group ? 118 : 58; }
 
         static CheckBox Check(string text) { return new CheckBox { Text = text, Checked = true, ForeColor = Pal.Text, Size = new System.Drawing.Size(Ui.S(Col - 12), Ui.S(24)) }; }
 
@@ -69,7 +69,7 @@ namespace QualaNo.Desktop
 
         void Place(Control c, int x, int y) { c.Location = new System.Drawing.Point(Ui.S(x), Ui.S(y)); }
 
-        void Layout2()
+        void ShowFieldsForMode()
         {
             ShareMode m = Mode;
             peopleLbl.Visible = people.Visible = m == ShareMode.People;
@@ -77,7 +77,7 @@ namespace QualaNo.Desktop
             foreach (Control c in new Control[] { download, measure, attach, comment, daysLbl, passLbl, days, pass })
                 c.Visible = m != ShareMode.None;
             if (m == ShareMode.Group && !groupsLoaded) LoadGroups();
-            int top = Top2();
+            int top = OptionsTop();
             Place(download, 0, top); Place(measure, Col, top);
             Place(attach, 0, top + 26); Place(comment, Col, top + 26);
             Place(daysLbl, 0, top + 56); Place(passLbl, Col, top + 56);
